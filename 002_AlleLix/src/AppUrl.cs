@@ -41,7 +41,7 @@ public static class AppUrl
 
         try
         {
-            var tokens = await AuthManager.Instance.GetTokensAsync(owner, forceRefresh: true);
+            var tokens = await AuthManager.Instance.GetTokensAsync(owner, silentOnly: true);
             using var req = new HttpRequestMessage(HttpMethod.Get, Lookup);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.Api);
 
