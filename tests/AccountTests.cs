@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using AlleLix;
@@ -73,7 +75,65 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task H_SignsOutToTheNextAccountThenClearsAll()
+    public async Task E_ResolvesTheAddressOfTheSignedInUser()
+    {
+        Assert.Equal("https://app.example/bob%40example.org/v21.html", await AppUrl.ResolveAsync(null!));
+        Assert.True(AppUrl.Known);
+        AppUrl.Reset();
+        Assert.Equal((AppUrl.Home, false), (AppUrl.Current, AppUrl.Known));
+
+        // Ann's stored sign-in no longer unseals, so the lookup's silent token request fails.
+        var ann = Auth.Accounts[0];
+        File.WriteAllBytes(TokenFile(ann.Id), RandomNumberGenerator.GetBytes(64));
+        Assert.True(await Auth.SwitchToAsync(ann.Id));
+        Assert.Equal(AppUrl.Home, await AppUrl.ResolveAsync(null!));
+        Assert.False(AppUrl.Known);
+        Assert.True(await Auth.SwitchToAsync(Auth.Accounts[1].Id));
+    }
+
+    static async Task<List<JsonObject>> Update(string name, int size)
+    {
+        var installer = RandomNumberGenerator.GetBytes(size);
+        File.WriteAllBytes(Path.Combine(Environment.GetEnvironmentVariable("INSTALLER_DIR")!, name), installer);
+        var events = new List<JsonObject>();
+        await UpdateManager.InstallAsync("https://downloads.dralevel.com/" + name, null!, e => { events.Add(e); return Task.CompletedTask; });
+        Assert.Equal(installer, File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "dralevel-update", name)));
+        return events;
+    }
+
+    [Fact]
+    public async Task F_DownloadsAndLaunchesAnUpdate()
+    {
+        // Application.Current needs WinRT, which this machine lacks. The WinRT module whose
+        // constructor then fails would still be finalized and crash the test host: one that
+        // needs no finalizing is put in its place first.
+        var module = typeof(WinRT.IObjectReference).Assembly.GetType("WinRT.WinRTModule")!;
+        var unused = RuntimeHelpers.GetUninitializedObject(module);
+        GC.SuppressFinalize(unused);
+        module.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, unused);
+
+        var events = await Update("setup.exe", 2_000_000);
+        var states = events.Select(e => ((string)e["state"]!, (double?)e["progress"])).ToList();
+        Assert.Equal("downloading", states[0].Item1);
+        Assert.True(states[0].Item2 < 1);
+        int done = states.IndexOf(("downloading", 1));
+        Assert.Equal(("installing", null), states[done + 1]);
+        // What follows the launch, Application.Current.Exit(), is not asserted.
+        var command = File.ReadAllLines(Environment.GetEnvironmentVariable("POWERSHELL_LOG")!);
+        Assert.Equal(["-NoProfile", "-NonInteractive", "-WindowStyle", "Hidden", "-Command"], command[..5]);
+        Assert.Contains("Start-Process -FilePath '" + Path.Combine(Path.GetTempPath(), "dralevel-update", "setup.exe") + "'", command[5]);
+        Assert.EndsWith("Start-Process -FilePath '" + Environment.ProcessPath + "'", command[5]);
+    }
+
+    [Fact]
+    public async Task G_RefusesATooSmallInstaller()
+    {
+        var error = (await Update("small.exe", 500_000)).Last();
+        Assert.Equal(("error", "Downloaded installer is too small to be valid."), ((string)error["state"]!, (string)error["message"]!));
+    }
+
+    [Fact]
+    public async Task I_SignsOutToTheNextAccountThenClearsAll()
     {
         var ann = Auth.Accounts[0];
         Assert.True(await Auth.SignOutAsync());
@@ -88,7 +148,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task I_CancelsASignInTheBrowserLeftUnanswered()
+    public async Task J_CancelsASignInTheBrowserLeftUnanswered()
     {
         Environment.SetEnvironmentVariable("BROWSER_CLOSES_TAB", "1");
         try

@@ -20,7 +20,10 @@ public class AppTests
     [InlineData("a@cyrerio.com", AuthDirectory.Company)]
     [InlineData(" Someone@Dralevel.com ", AuthDirectory.Company)]
     [InlineData("a@", AuthDirectory.Dralevel)]
-    public async Task PicksTheDirectoryOfAFixedOrEmptyDomain(string email, AuthDirectory expected) =>
+    // Tenant discovery through the stand-in, which tests/run.sh tells that contoso.example is the company's.
+    [InlineData("someone@contoso.example", AuthDirectory.Company)]
+    [InlineData("someone@other.example", AuthDirectory.Dralevel)]
+    public async Task PicksTheDirectoryForAnEmail(string email, AuthDirectory expected) =>
         Assert.Equal(expected, await AuthManager.DirectoryForEmailAsync(email));
 
     [Fact]
