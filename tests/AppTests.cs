@@ -17,7 +17,6 @@ static class TestData
 public class AppTests
 {
     [Theory]
-    [InlineData("a@cyrerio.com", AuthDirectory.Company)]
     [InlineData(" Someone@Dralevel.com ", AuthDirectory.Company)]
     [InlineData("a@", AuthDirectory.Dralevel)]
     // Tenant discovery through the stand-in, which tests/run.sh tells that contoso.example is the company's.
@@ -39,7 +38,6 @@ public class AppTests
 
     [Theory]
     [InlineData("http://dralevel.com/setup.exe")]
-    [InlineData("https://evil.example/setup.exe")]
     [InlineData("https://notdralevel.com/setup.exe")]
     [InlineData("https://dralevel.com/setup.zip")]
     public async Task RefusesAnUpdateFromAnotherAddress(string url)

@@ -52,7 +52,6 @@ public class App : Application, IXamlMetadataProvider
     public static List<string> TakeLinks(string inbox, int session, int pid)
     {
         var links = new List<string>();
-        if (!Directory.Exists(inbox)) return links;
         foreach (var file in Directory.GetFiles(inbox, $"{session}-{pid}-*.txt").OrderBy(File.GetLastWriteTimeUtc))
         {
             try
