@@ -1,5 +1,4 @@
 using System;
-using MsalPca = Microsoft.Identity.Client.PublicClientApplicationBuilder;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -93,7 +92,7 @@ public sealed class AuthManager
 
     async Task<IPublicClientApplication> CreatePcaAsync(bool broker)
     {
-        var builder = MsalPca.Create(ClientId).WithAuthority(Authority, true);
+        var builder = PublicClientApplicationBuilder.Create(ClientId).WithAuthority(Authority, true);
         builder = broker
             ? builder.WithBroker(new BrokerOptions(BrokerOptions.OperatingSystems.Windows)
             {

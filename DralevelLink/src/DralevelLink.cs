@@ -32,7 +32,7 @@ internal static class DralevelLink
                 {
                     continue;
                 }
-                // entre varias instancias, fica com a mais recente
+                // Among several instances, the most recently started one is kept.
                 if (best == null || p.StartTime > best.StartTime)
                 {
                     best = p;
